@@ -96,3 +96,10 @@ public sealed class Settings
     public bool Backup = true;
     public string BackupDir = "";
 }
+
+/// <summary>What <see cref="Note.Kind"/> holds.</summary>
+public static class NoteKind
+{
+    public const int Note = 0;
+    public const int Scratchpad = 1;
+}
