@@ -151,7 +151,7 @@ public sealed class NoteEditor : TextEditor
     }
 
     /// <summary>The note's body, normalised the way the rest of Jot reads it.</summary>
-    public string Body => Normalise(Text);
+    public string Body => Markdown.Normalise(Text);
 
     /// <summary>Show a note. Loading is not an edit: it raises no Edited.</summary>
     public void Load(string body)
