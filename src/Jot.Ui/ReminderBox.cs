@@ -133,14 +133,14 @@ public static class Exporter
 
             var dialog = new Microsoft.Win32.SaveFileDialog
             {
-                FileName = Exchange.FileName(note!.Locked ? Markdown.Title(opened.Value.Md) : note.Title) + ".pdf",
+                FileName = Exchange.FileName(note!.Locked ? Markdown.Title(opened.Value.Body) : note.Title) + ".pdf",
                 Filter = "PDF (*.pdf)|*.pdf",
                 DefaultExt = ".pdf",
             };
             if (dialog.ShowDialog(owner) != true) return null;
 
-            var pages = Printing.Pdf(dialog.FileName, opened.Value.Md,
-                pic => App.Data.GetImage(pic, opened.Value.Pics)?.bytes);
+            var pages = Printing.Pdf(dialog.FileName, opened.Value.Body,
+                pic => App.Data.GetImage(pic, opened.Value.Key)?.bytes);
             return $"Saved {pages} {(pages == 1 ? "page" : "pages")} to {dialog.FileName}";
         }
 
@@ -167,13 +167,13 @@ public static class Exporter
             var opened = open(note);
             if (opened is null) { result.Skipped++; continue; }
 
-            var stem = Exchange.FileName(note.Locked ? Markdown.Title(opened.Value.Md) : note.Title);
+            var stem = Exchange.FileName(note.Locked ? Markdown.Title(opened.Value.Body) : note.Title);
             var name = stem + ".pdf";
             for (var n = 2; !taken.Add(name) || File.Exists(Path.Combine(folder, name)); n++)
                 name = $"{stem} ({n}).pdf";
 
-            Printing.Pdf(Path.Combine(folder, name), opened.Value.Md,
-                pic => App.Data.GetImage(pic, opened.Value.Pics)?.bytes);
+            Printing.Pdf(Path.Combine(folder, name), opened.Value.Body,
+                pic => App.Data.GetImage(pic, opened.Value.Key)?.bytes);
             result.Notes++;
         }
         return result;
