@@ -8,6 +8,15 @@ namespace Jot;
 
 public static class Program
 {
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        if (Arg(args, "--data") is { } data) { Paths.DataDir = data; Paths.Scratch = true; }
+        var app = new WinApp { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        App.Start(args);
+        app.Run();
+    }
+
     /// <summary>The value that follows <c>name</c> on the command line, or null.</summary>
     public static string? Arg(string[] args, string name)
     {
