@@ -179,6 +179,10 @@ public static class App
         }
         if (Clock.Now < _chores) return;
         _chores = Clock.Now + 3600;
+        // The trial runs out while Jot is open too.
+        var full = Licensing.Full;
+        Licensing.Reload();
+        if (Licensing.Full != full) Licensing.Set(Licensing.Status);
         if (S.Backup && Backup.Due(Data))
             try { Backup.Run(Data, Backup.Dir(S)); }
             catch (Exception ex) { Log.Write("Backup: " + ex.Message); }
