@@ -45,7 +45,7 @@ public static class Exchange
     /// unlocked is allowed (you already have the key and it never reaches anywhere) while
     /// exporting something you cannot read is not.
     /// </summary>
-    public delegate (string? Body, byte[]? Key)? Opener(Note note);
+    public delegate (string Md, byte[]? Pics)? Opener(Note note);
 
     /// <summary>
     /// The opener every caller wants: a plain note is its own text, a locked one only if
@@ -298,7 +298,7 @@ public static class Exchange
             string? preferred = Regex.IsMatch(name, @"^[0-9a-f]{16}\.[a-z]{3,4}$") && !db.ImageExists(name) ? name : null;
             string stored = db.AddImage(id, File.ReadAllBytes(full), Mime(Path.GetExtension(full)), null, preferred);
             res.Images++;
-            return $"![{m.Groups[1].Value}]({Markdown.ImgScheme}{stored})";
+            return $"![{m.Groups[1].Value}]({Markdown.ImageScheme}{stored})";
         }
     }
 
