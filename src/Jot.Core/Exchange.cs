@@ -45,7 +45,7 @@ public static class Exchange
     /// unlocked is allowed (you already have the key and it never reaches anywhere) while
     /// exporting something you cannot read is not.
     /// </summary>
-    public delegate (string Md, byte[]? Pics)? Opener(Note note);
+    public delegate (string? Body, byte[]? Key)? Opener(Note note);
 
     /// <summary>
     /// The opener every caller wants: a plain note is its own text, a locked one only if
