@@ -100,6 +100,9 @@ public sealed class Table : Grid
 
     private readonly (string Head, double Width, bool Right)[] _cols;
 
+    /// <summary>Sets the rows and hands the table back, so a table that never changes is written in one expression.</summary>
+    public Table Rows(params string[][] rows) { SetRows(rows); return this; }
+
     public void SetRows(IReadOnlyList<string[]> rows, Func<int, int, Brush?>? color = null,
         string empty = "Nothing to show yet.", Action<int>? click = null, bool wrap = false)
     {

@@ -370,7 +370,7 @@ public sealed class NotePane : Grid
 				new ("Lock again now", (Action?)Leave),
 				new ("Change the name shown in the list" + "…", (Action?)(() =>
 				{
-					var t = Dialog.Prompt(Owner, "Name shown in the list", "This name is not encrypted", defaultText: n.Title);
+					var t = Dialog.Prompt(Owner, "Name shown in the list", "This name is not encrypted", initial: n.Title);
 					if (t != null) App.Data.RenameLocked(n.Id, t);
 				})),
 				new ("-", null),

@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Jot.Core;
-using Bits = Jot.Ui.Base;
+using Base = Jot.Ui.Bits;
 
 namespace Jot.Ui;
 
