@@ -435,7 +435,7 @@ public sealed class NotePane : Grid
 	private void Export(string format, Dictionary<long, byte[]> keys)
 	{
 		if (_note is not { } note) return;
-		Binding.Settle(fromKeyboard: false);
+		Binding.Settle(false);
 		try
 		{
 			var msg = Exporter.Run(Owner, [note.Id], format, keys);

@@ -113,7 +113,7 @@ public sealed class NoteBinding
     /// when the last one is at least five minutes old. On close the last state always ends up indexed
     /// and, when anything was touched, kept.
     /// </summary>
-    public void Settle(bool closing)
+    public void Settle(bool closing = false)
     {
         _settle.Stop();
         if (Id == 0 || (!_pending && (!closing || !_touched))) { return; }
