@@ -54,6 +54,7 @@ public static class App
         _tray.DoubleClick += (_, _) => OpenMain();
 
         Licensing.Changed += LicenceChanged;
+        Data.Changed += _ => _main.Dispatcher.BeginInvoke(() => { if (!_main.Quitting) ShowStickies(); });   // a sticky note back from the bin
         new DispatcherTimer(TimeSpan.FromSeconds(5), DispatcherPriority.Normal, (_, _) => Tick(), _main.Dispatcher);
         Autostart.FirstRun();
         if (!args.Contains("--tray")) OpenMain();
