@@ -1,4 +1,4 @@
-using Jot.Core;
+using System.IO;
 using Mint.Client;
 
 namespace Jot;
@@ -12,8 +12,10 @@ public static class Licensing
     static MintClient? _client;
     static LicenceStatus? _status;
 
-    /// <summary>Made on first use, by which time the program has settled on its data folder.</summary>
-    public static MintClient Client => _client ??= new(Paths.DataDir);
+    /// <summary>The trial belongs to the PC's user, not to a data folder: a development copy started on a
+    /// folder of its own (<c>--data</c>) counts the same trial, so it keeps the client in the usual folder.</summary>
+    public static MintClient Client => _client ??=
+        new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jot"));
 
     public static LicenceStatus Status => _status ??= Client.ReadStatus();
 
