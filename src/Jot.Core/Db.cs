@@ -232,8 +232,11 @@ public sealed class Db : IDisposable
         return id;
     });
 
-    public void SetDates(long id, long created, long edited) =>
-        Write(() => { Exec("UPDATE notes SET created = $2, edited = $3 WHERE id = $1", id, created, edited); return id; });
+    /// <summary>Changes columns of one note and tells its listeners; <paramref name="set"/> reads the values as $2, $3 and on.</summary>
+    void Update(long id, string set, params object?[] values) =>
+        Write(() => { Exec($"UPDATE notes SET {set} WHERE id = $1", [id, .. values]); return id; });
+
+    public void SetDates(long id, long created, long edited) => Update(id, "created = $2, edited = $3", created, edited);
 
     /// <summary>Brings the search index (and with <paramref name="refreshTitle"/> what the list shows) up to
     /// date with the stored body. Once typing has settled the log is folded into the file as well.</summary>
@@ -258,24 +261,19 @@ public sealed class Db : IDisposable
             "pinned" or "favourite" or "archived" or "sticky" => flag,
             _ => throw new ArgumentException("No such flag: " + flag),
         };
-        Write(() => { Exec($"UPDATE notes SET {column} = $2 WHERE id = $1", id, on); return id; });
+        Update(id, column + " = $2", on);
     }
 
-    public void SetNotebook(long id, long notebook) =>
-        Write(() => { Exec("UPDATE notes SET notebook = $2 WHERE id = $1", id, notebook); return id; });
+    public void SetNotebook(long id, long notebook) => Update(id, "notebook = $2", notebook);
 
     /// <summary>At 0 takes the reminder off. A new time clears any snooze, which belonged to the old one.</summary>
-    public void SetReminder(long id, long at, string rule) =>
-        Write(() => { Exec("UPDATE notes SET remind = $2, rule = $3, snooze = 0 WHERE id = $1", id, at, at == 0 ? "" : rule); return id; });
+    public void SetReminder(long id, long at, string rule) => Update(id, "remind = $2, rule = $3, snooze = 0", at, at == 0 ? "" : rule);
 
-    public void Snooze(long id, long until) =>
-        Write(() => { Exec("UPDATE notes SET snooze = $2 WHERE id = $1", id, until); return id; });
+    public void Snooze(long id, long until) => Update(id, "snooze = $2", until);
 
-    public void MoveToBin(long id) =>
-        Write(() => { Exec("UPDATE notes SET deleted = $2 WHERE id = $1", id, Clock.Now); return id; });
+    public void MoveToBin(long id) => Update(id, "deleted = $2", Clock.Now);
 
-    public void Restore(long id) =>
-        Write(() => { Exec("UPDATE notes SET deleted = 0 WHERE id = $1", id); return id; });
+    public void Restore(long id) => Update(id, "deleted = 0");
 
     void PurgeOne(long id)
     {
