@@ -94,19 +94,23 @@ public static class Printing
     public static int Pdf(string path, string markdown, Func<string, byte[]?> picture)
     {
         using var pdf = new PdfDocument();
-        var page = pdf.AddPage();
-        page.Size = PageSize.A4;
+        PdfPage page = null!;
+        XGraphics gfx = null!;
+        void NewPage()
+        {
+            page = pdf.AddPage();
+            page.Size = PageSize.A4;
+            gfx = XGraphics.FromPdfPage(page);
+        }
+        NewPage();
         double width = page.Width.Point - 2 * Edge, bottom = page.Height.Point - Edge, y = Edge;
-        var gfx = XGraphics.FromPdfPage(page);
 
         // Starts a new page when the next thing does not fit on this one, unless this one is still empty.
         void Room(double height)
         {
             if (y + height <= bottom || y == Edge) return;
             gfx.Dispose();
-            page = pdf.AddPage();
-            page.Size = PageSize.A4;
-            gfx = XGraphics.FromPdfPage(page);
+            NewPage();
             y = Edge;
         }
 
