@@ -385,7 +385,7 @@ public sealed class Db : IDisposable
         r => (r.GetInt32(0), r.GetInt32(1), r.GetInt32(2), r.GetInt32(3), r.GetInt32(4)))[0]);
 
     public List<(string Tag, int Count)> Tags() => Read(() => Rows(
-        "SELECT t.tag, count(*) FROM tags t JOIN notes n ON n.id = t.note WHERE n.deleted = 0 GROUP BY t.tag ORDER BY t.tag",
+        "SELECT t.tag, count(*) FROM tags t JOIN notes n ON n.id = t.note WHERE n.deleted = 0 AND n.archived = 0 GROUP BY t.tag ORDER BY t.tag",
         r => (r.GetString(0), r.GetInt32(1))));
 
     public List<string> SourceApps() => Read(() => Rows(

@@ -69,10 +69,12 @@ public sealed class DbTests : IDisposable
         long work = _db.NotebookId("Work");
         Assert.Equal(work, _db.NotebookId(" work "));
         Assert.Equal(0, _db.NotebookId(""));
-        long a = _db.Create("a #x", notebook: work), b = _db.Create("b #x #y");
+        long a = _db.Create("a #x", notebook: work), b = _db.Create("b #x #y"), c = _db.Create("c #x #z", notebook: work);
         _db.SetNotebook(b, work);
         _db.MoveToBin(a);
+        _db.SetFlag(c, "archived", true);
         Assert.Equal([("x", 1), ("y", 1)], _db.Tags());
+        Assert.All(_db.Tags(), t => Assert.Equal(t.Count, _db.Count(new() { Tag = t.Tag })));
         Assert.Equal(1, Assert.Single(_db.Notebooks()).Count);
         Assert.Equal([b], Ids(new() { Notebook = work }));
         _db.RenameNotebook(work, "Office");
