@@ -165,7 +165,8 @@ public sealed class MainWindow : Window
         Grid.SetColumn(_content, 1);
         _app.Children.Add(_content);
 
-        List.Picked += id => { if (id == 0) Pane.ShowNone(); else { Pane.Show(id, false); Pane.Editor.SetHighlight(NoteCell.Terms); } };
+        List.Picked += id => { if (id == 0) Pane.ShowNone(); else Pane.Show(id, false); };
+        List.Search.TextChanged += (_, _) => Pane.Editor.SetHighlight(Db.Terms(List.Search.Text));
         List.NewAsked += NewNote;
         Pane.Created += id => List.Reload(id);
         Pane.ApplyLook();

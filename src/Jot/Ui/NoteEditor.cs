@@ -532,8 +532,9 @@ public sealed class NoteEditor : TextEditor
     {
         var line = Document.GetLineByOffset(CaretOffset);
         bool empty = line.Length == 0;
-        Document.Insert(line.EndOffset, (empty ? "" : "\n") + "---\n");
-        CaretOffset = Math.Min(Document.TextLength, line.EndOffset + (empty ? 4 : 5));
+        int end = line.EndOffset;
+        Document.Insert(end, (empty ? "" : "\n") + "---\n");
+        CaretOffset = Math.Min(Document.TextLength, end + (empty ? 4 : 5));
     }
 
     /// <summary>Tick or untick the checkbox on a line, changing only the one character.</summary>
@@ -959,7 +960,7 @@ public sealed class NoteEditor : TextEditor
             {
                 if (Skipped(m)) continue;
                 Part(at + m.Index, at + m.Index + 1, Dim);
-                Part(at + m.Groups[1].Index + m.Groups[1].Length, at + m.Index + m.Length, e => { Dim(e); e.TextRunProperties.SetTextDecorations(null); });
+                Part(at + m.Groups[1].Index + m.Groups[1].Length, at + m.Index + m.Length, Dim);
             }
 
             if (text.Contains('#'))
