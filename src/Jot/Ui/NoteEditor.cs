@@ -147,7 +147,6 @@ public sealed class NoteEditor : TextEditor
     private void ApplyColours()
     {
         TextArea.SelectionBrush = Kit.Alpha(Kit.Accent, 80);
-        Foreground = TextArea.Caret.CaretBrush = Kit.Fg;
         TextArea.TextView.Redraw();
     }
 
