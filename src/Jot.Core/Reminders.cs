@@ -200,7 +200,16 @@ public static partial class Reminders
 
         if (time is null)
         {
-            if (Regex.IsMatch(s, @"\bmorning\b")) time = new TimeSpan(9, 0, 0);
+            // Only after every date word has been tried, with "today", "tonight" and the parts of the day removed:
+            // "1" would otherwise be nothing but half of "1 may" or "31/7". A typed hour wins over the part of the
+            // day, which only says which half of the day it is in: "tonight at 10" is 22:00.
+            var bare = BareHour().Match(Regex.Replace(s, @"\b(today|tonight|(this\s+)?(morning|afternoon|evening|night))\b", " "));
+            if (bare is { Success: true } && int.Parse(bare.Groups[1].Value) is var h && h < 24)
+            {
+                bool pm = Regex.IsMatch(s, @"\b(afternoon|evening|tonight|night)\b") ? h < 12 : h is >= 1 and <= 7 && !Regex.IsMatch(s, @"\bmorning\b");
+                time = new TimeSpan(pm ? h + 12 : h, 0, 0);
+            }
+            else if (Regex.IsMatch(s, @"\bmorning\b")) time = new TimeSpan(9, 0, 0);
             else if (Regex.IsMatch(s, @"\b(noon|midday|lunch(time)?)\b")) time = new TimeSpan(12, 0, 0);
             else if (Regex.IsMatch(s, @"\bafternoon\b")) time = new TimeSpan(15, 0, 0);
             else if (Regex.IsMatch(s, @"\bevening\b")) time = new TimeSpan(18, 0, 0);
@@ -210,16 +219,6 @@ public static partial class Reminders
                 time = TimeSpan.Zero;
                 date ??= now.Date.AddDays(1);
                 absolute = true;
-            }
-            else
-            {
-                // Only after every date word has been tried, with "today" and "tonight" removed: "1" would
-                // otherwise be nothing but half of "1 may" or "31/7".
-                var bare = BareHour().Match(Regex.Replace(s, @"\b(today|tonight)\b", " "));
-                if (bare is { Success: true } && int.Parse(bare.Groups[1].Value) is var h && h < 24)
-                {
-                    time = new TimeSpan(h is >= 1 and <= 7 ? h + 12 : h, 0, 0);
-                }
             }
         }
 

@@ -14,6 +14,8 @@ public class RemindersTests
     [InlineData("fri 18:00", "2026-12-11 18:00", "")]
     [InlineData("1 Jan", "2027-01-01 09:00", "")]
     [InlineData("every monday at 9", "2026-12-14 09:00", "weekly")]
+    [InlineData("tonight at 10", "2026-12-09 22:00", "")]
+    [InlineData("tomorrow morning at 7", "2026-12-10 07:00", "")]
     public void ParseReadsTheForms(string words, string when, string rule)
     {
         var parsed = Reminders.Parse(words, Now);
