@@ -81,10 +81,10 @@ public static class Exchange
     }
 
     private static string Iso(long unix) =>
-        DateTimeOffset.FromUnixTimeSeconds(unix).ToString("yyyy-MM-ddTHH:mm:ssZ");
+        DateTimeOffset.FromUnixTimeSeconds(unix).ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 
     private static long FromIso(string? s) =>
-        DateTimeOffset.TryParse(s, null, System.Globalization.DateTimeStyles.AssumeUniversal, out var d)
+        DateTimeOffset.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var d)
             ? d.ToUnixTimeSeconds() : 0;
 
     private static string Quote(string s) =>

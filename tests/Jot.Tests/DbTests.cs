@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Jot.Core;
 using Xunit;
@@ -198,6 +199,14 @@ public sealed class DbTests : IDisposable
 
     [Fact]
     public void ExportToMarkdownAndImportIntoANewDatabase()
+    {
+        // Front matter reads the same whatever the machine's calendar and separators.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { ExportAndImport(); } finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    void ExportAndImport()
     {
         long work = _db.NotebookId("Réunions");
         long id = _db.Create("", 0, work, "Word", "Plan.docx", "https://example.org", 1_600_000_000, 1_700_000_000);
