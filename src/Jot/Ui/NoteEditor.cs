@@ -369,6 +369,7 @@ public sealed class NoteEditor : TextEditor
     /// </summary>
     public void Wrap(string mark)
     {
+        if (IsReadOnly) return;
         int start = SelectionStart;
         int len = SelectionLength;
         int m = mark.Length;
@@ -430,6 +431,7 @@ public sealed class NoteEditor : TextEditor
     /// </summary>
     public void Heading(int level)
     {
+        if (IsReadOnly) return;
         using (Document.RunUpdate())
         {
             foreach (var line in SelectedLines().ToList())
@@ -452,6 +454,7 @@ public sealed class NoteEditor : TextEditor
     /// </summary>
     public void ListKind(string kind)
     {
+        if (IsReadOnly) return;
         using (Document.RunUpdate())
         {
             int n = 1;
@@ -484,6 +487,7 @@ public sealed class NoteEditor : TextEditor
     /// </summary>
     public void InsertLink()
     {
+        if (IsReadOnly) return;
         int start = SelectionStart;
         int len = SelectionLength;
         string sel = Document.GetText(start, len);
@@ -518,6 +522,7 @@ public sealed class NoteEditor : TextEditor
     /// <summary>Wrap the selected lines in a fenced code block.</summary>
     public void CodeBlock()
     {
+        if (IsReadOnly) return;
         var lines = SelectedLines().ToList();
         int from = lines[0].Offset;
         int to = lines[^1].EndOffset;
@@ -529,6 +534,7 @@ public sealed class NoteEditor : TextEditor
     /// <summary>A markdown horizontal rule on a line of its own.</summary>
     public void Rule()
     {
+        if (IsReadOnly) return;
         var line = Document.GetLineByOffset(CaretOffset);
         bool empty = line.Length == 0;
         int end = line.EndOffset;
