@@ -248,10 +248,10 @@ public static class Exchange
         // A file marked as the Scratchpad takes the place of this database's own Scratchpad
         // while that one is still unused (empty, or only its name); otherwise it comes in as
         // a note of its own.
-        var header    = meta.GetValueOrDefault("scratchpad") == "true"
-                        ? db.Get(db.ScratchpadId()) : null;
+        var scratchpad = meta.GetValueOrDefault("scratchpad") == "true"
+                         ? db.Get(db.ScratchpadId()) : null;
         long id;
-        if (header != null && (header.Body.Trim() is "" or "Scratchpad"))
+        if (scratchpad != null && (scratchpad.Body.Trim() is "" or "Scratchpad"))
             id = db.ScratchpadId();
         else
             id = db.Create("", 0, db.NotebookId(notebook),

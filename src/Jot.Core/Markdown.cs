@@ -192,10 +192,10 @@ public static partial class Markdown
         string[] lines = body.Split('\n');
         if (lineIndex < 0 || lineIndex >= lines.Length) return body;
 
-        var the = TaskLine().Match(lines[lineIndex]);
-        if (!the.Success) return body;
+        var task = TaskLine().Match(lines[lineIndex]);
+        if (!task.Success) return body;
 
-        string indent = the.Groups[1].Value;
+        string indent = task.Groups[1].Value;
         bool Same(int i) => i >= 0 && i < lines.Length &&
                             TaskLine().Match(lines[i]) is { Success: true } m && m.Groups[1].Value == indent;
 
@@ -306,11 +306,11 @@ public static partial class Markdown
             }
         }
 
-        int at0 = 0;
+        int pos = 0;
         foreach (Match tag in HtmlTag().Matches(html))
         {
-            if (tag.Index > at0) Text(html[at0..tag.Index]);
-            at0 = tag.Index + tag.Length;
+            if (tag.Index > pos) Text(html[pos..tag.Index]);
+            pos = tag.Index + tag.Length;
             bool closing = tag.Groups[1].Length > 0;
             string name = tag.Groups[2].Value.ToLowerInvariant();
 
@@ -400,7 +400,7 @@ public static partial class Markdown
             }
         }
 
-        if (at0 < html.Length) Text(html[at0..]);
+        if (pos < html.Length) Text(html[pos..]);
         string md = TrailingSpaces().Replace(sb.ToString(), "\n");
         return BlankRuns().Replace(md, "\n\n").Trim();
     }

@@ -292,12 +292,12 @@ public static partial class Reminders
         "daily" => current.AddDays(n),
         "weekdays" => current.AddDays(current.DayOfWeek switch { DayOfWeek.Friday => 3, DayOfWeek.Saturday => 2, _ => 1 }),
         "weekly" => current.AddDays(7 * n),
-        "monthly" => first.AddMonths(Months12(first, current) + n),
+        "monthly" => first.AddMonths(MonthsBetween(first, current) + n),
         _ => current,
     };
 
     // Whole calendar months from the first occurrence to the current one.
-    private static int Months12(DateTime first, DateTime current) =>
+    private static int MonthsBetween(DateTime first, DateTime current) =>
         (current.Year - first.Year) * 12 + current.Month - first.Month;
 
     /// <summary>The next occurrence of a repeating reminder after a Unix time (UTC), or 0 when it has none.</summary>

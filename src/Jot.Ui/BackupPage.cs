@@ -33,7 +33,7 @@ public sealed class BackupPage : PageBase
             App.S.BackupDir = d.FolderName;
             App.SaveSettings();
             Shown();
-        }, primary: true);
+        }, ghost: true);
         var now = Kit.Btn("Back up now", () =>
         {
             try
@@ -43,7 +43,7 @@ public sealed class BackupPage : PageBase
             }
             catch (Exception ex) { Kit.Say(_note, "The backup did not work: " + ex.Message, true); }
             Shown(clear: false);
-        }, primary: false);
+        }, ghost: false);
         var open = Kit.Link("Open the backup folder", () => { try { System.IO.Directory.CreateDirectory(Backup.Dir(App.S)); Kit.Open(Backup.Dir(App.S)); } catch { } }, 12.5);
         _auto.Click += (_, _) => { App.S.Backup = _auto.IsChecked == true; App.SaveSettings(); };
 
@@ -57,7 +57,7 @@ public sealed class BackupPage : PageBase
             new[] { "Notes are ordinary Markdown text, and Export writes them out as ordinary files, so they are never trapped in Jot." },
         }, (_, _) => Kit.Fg, "Nothing to show yet.");
 
-        var buttons = Kit.Line2(Exp("Export all as Markdown", "md"), Exp("Plain text", "txt"), Exp("PDF", "pdf"));
+        var buttons = Kit.Row(Exp("Export all as Markdown", "md"), Exp("Plain text", "txt"), Exp("PDF", "pdf"));
         System.Windows.Controls.Button Exp(string label, string format) =>
             Kit.Btn(label, () =>
             {
@@ -67,19 +67,19 @@ public sealed class BackupPage : PageBase
                     if (msg is not null) Kit.Say(_moveNote, msg);
                 }
                 catch (Exception ex) { Kit.Say(_moveNote, "The export did not work: " + ex.Message, true); }
-            }, primary: format != "md");
+            }, ghost: format != "md");
 
         // Import (below Export)
         var importFiles = Kit.Btn("Import files…", () =>
         {
             var d = new OpenFileDialog { Title = "Choose Markdown or text files", Filter = "Markdown and text (*.md;*.markdown;*.txt)|*.md;*.markdown;*.txt", Multiselect = true };
             if (d.ShowDialog(Owner) == true) Import(d.FileNames);
-        }, primary: true);
+        }, ghost: true);
         var importFolder = Kit.Btn("Import a folder…", () =>
         {
             var d = new OpenFolderDialog { Title = "Choose a folder of Markdown or text files" };
             if (d.ShowDialog(Owner) == true) Import(new[] { d.FolderName });
-        }, primary: true);
+        }, ghost: true);
 
         Content = Kit.Stack(14,
             Kit.Titled("Keeping notes safe", what),
@@ -93,7 +93,7 @@ public sealed class BackupPage : PageBase
                 Kit.T("Export everything as Markdown files (pictures alongside, in an “images” folder), as plain text, or as PDF. Locked notes are exported only if you type their password when asked. One note or a selection can be exported from the notes list (right click) or from a note's ⋯ menu.", 12.5, Kit.Dim, italic: true),
                 buttons,
                 Kit.T("Import Markdown and text files, or a whole folder of them at once; sub-folders become notebooks, and pictures the files point to come in with them.", 12.5, Kit.Dim, italic: true),
-                Kit.Line2(importFiles, importFolder),
+                Kit.Row(importFiles, importFolder),
                 _moveNote)));
     }
 

@@ -56,8 +56,8 @@ public sealed class CaptureWindow : Window
         _binding.Created += _ => _title.Text = "New note  ·  saved";
         _binding.Saved += () => { if (!_title.Text.EndsWith("saved")) _title.Text += "  ·  saved"; };
 
-        var max = new Bits.IconButton("\uE8A7", "Open in the main window", 26, 12);
-        max.Click += () =>
+        var open = new Bits.IconButton("\uE8A7", "Open in the main window", 26, 12);
+        open.Click += () =>
         {
             var id = _binding.Id;
             HideNow();
@@ -66,10 +66,10 @@ public sealed class CaptureWindow : Window
         var close = new Bits.IconButton("\uE711", "Close (Esc). Everything typed is already saved.", 26, 11);
         close.Click += HideNow;
         DockPanel.SetDock(close, Dock.Right);
-        DockPanel.SetDock(max, Dock.Right);
+        DockPanel.SetDock(open, Dock.Right);
         _title.VerticalAlignment = VerticalAlignment.Center;
         _head.Children.Add(close);
-        _head.Children.Add(max);
+        _head.Children.Add(open);
         _head.Children.Add(_title);
 
         _hint.Margin = new Thickness(16, 0, 16, 9);

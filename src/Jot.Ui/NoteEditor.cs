@@ -242,7 +242,7 @@ public sealed class NoteEditor : TextEditor
         // A read-only note takes no edits.
         if (IsReadOnly) return;
 
-        bool bubbledUp = true;
+        bool handled = true;
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
 
         if (ctrl && key == Key.B) Wrap("**");
@@ -262,14 +262,14 @@ public sealed class NoteEditor : TextEditor
         else if (ctrlShift && key == Key.V) PasteClipboard(true);        // plain / as pasted
         // Plain Enter continues a markdown list: a bullet, number or checkbox carries
         // onto the new line, and pressing Enter on an empty one ends the list instead.
-        else if (mod == ModifierKeys.None && key == Key.Enter) { bubbledUp = ContinueList(); }
+        else if (mod == ModifierKeys.None && key == Key.Enter) { handled = ContinueList(); }
         else if (key == Key.Tab && (mod == ModifierKeys.None || mod == ModifierKeys.Shift))
         {
-            bubbledUp = IndentList(mod == ModifierKeys.Shift);
+            handled = IndentList(mod == ModifierKeys.Shift);
         }
-        else bubbledUp = false;   // a plain key: the text area inserts it from here
+        else handled = false;   // a plain key: the text area inserts it from here
 
-        if (bubbledUp) e.Handled = true;
+        if (handled) e.Handled = true;
     }
 
     /// <summary>
@@ -909,12 +909,12 @@ public sealed class NoteEditor : TextEditor
                 }
                 else
                 {
-                    var ord = Markdown.ListLine().Match(text);
-                    if (ord != null && ord.Success)
+                    var list = Markdown.ListLine().Match(text);
+                    if (list != null && list.Success)
                     {
-                        Part(at + ord.Groups[2].Index, at + ord.Groups[2].Index + ord.Groups[2].Length,
+                        Part(at + list.Groups[2].Index, at + list.Groups[2].Index + list.Groups[2].Length,
                             e => { e.TextRunProperties.SetForegroundBrush(Kit.Accent); Face(e, weight: FontWeights.SemiBold); });
-                        body = ord.Length;
+                        body = list.Length;
                     }
                     else if (text.StartsWith('>'))
                     {
@@ -928,7 +928,7 @@ public sealed class NoteEditor : TextEditor
             // Inline marks below the prefix only. Code claims its own range first, so
             // markup inside backticks stays literal.
             var skip = new List<(int A, int Z)>();
-            bool Skipped(Match ch) => ch.Index < body || skip.Any(db => ch.Index < db.Z && ch.Index + ch.Length > db.A);
+            bool Skipped(Match m) => m.Index < body || skip.Any(span => m.Index < span.Z && m.Index + m.Length > span.A);
 
             foreach (Match cd in Markdown.Code().Matches(text))
             {

@@ -77,7 +77,7 @@ public sealed class NotePane : Grid
 		Children.Add(_top);
 
 		// Bin banner
-		var restore = Kit.Btn("Restore", () => { if (_note != null) { App.Data.Restore(_note.Id); Show(_note.Id, false); } }, primary: true);
+		var restore = Kit.Btn("Restore", () => { if (_note != null) { App.Data.Restore(_note.Id); Show(_note.Id, false); } }, ghost: true);
 		_binBar = new Border
 		{
 			Background = Kit.Panel,

@@ -291,7 +291,7 @@ public sealed class NotesView : DockPanel
             b.FontSize = 12; b.Margin = new Thickness(0, 0, 6, 6); ranges.Children.Add(b);
         }
         panel.Children.Add(ranges);
-        var dates = Kit.Line2(new object[] { "From", from, "to", to });
+        var dates = Kit.Row(new object[] { "From", from, "to", to });
         dates.Margin = new Thickness(0, 4, 0, 0);
         panel.Children.Add(dates);
         var hint = Kit.T("Dates as 2026-10-11. Leave either end empty.", 11.5, Kit.Faint, wrap: true);

@@ -100,16 +100,16 @@ public sealed class SettingsPage : PageBase
             Kit.Field("Text size", Kit.Pills(sizes.Select((z, i) => (SizeLabel(z, i), i)).ToArray(),
                 Math.Max(0, Array.IndexOf(sizes, s.FontSize)),
                 v => Save(x => x.FontSize = sizes[v], look: true))),
-            Settings_CheckRow("Compact capture window: smaller, with nothing around the text", s.Compact,
+            CheckRow("Compact capture window: smaller, with nothing around the text", s.Compact,
                 on => Save(x => x.Compact = on, look: true)),
         });
 
         Titled("Writing", new UIElement[]
         {
-            Settings_CheckRow("Pasting keeps formatting (bold, links and lists from web pages), as Markdown", s.PasteFormatted,
+            CheckRow("Pasting keeps formatting (bold, links and lists from web pages), as Markdown", s.PasteFormatted,
                 on => Save(x => x.PasteFormatted = on)),
             Kit.T("Off, pasting gives plain text. Either way, Ctrl+Shift+V pastes the other way once, and a pasted picture or screenshot is stored inside the note.", 12, Kit.Faint, italic: true),
-            Settings_CheckRow("A ticked checklist item sinks to the bottom of its list", s.SinkTicked, on => Save(x => x.SinkTicked = on)),
+            CheckRow("A ticked checklist item sinks to the bottom of its list", s.SinkTicked, on => Save(x => x.SinkTicked = on)),
             Kit.T("Formatting keys: Ctrl+B bold, Ctrl+I italic, Ctrl+E code, Ctrl+K link, Ctrl+1/2/3 headings, Ctrl+Shift+8 bullets, Ctrl+Shift+7 numbers, Ctrl+Shift+9 checklist, Ctrl+Enter tick, Ctrl+Shift+K code block, Ctrl+Shift+H line. There is no Save button: every keystroke is saved.", 12, Kit.Faint, italic: true),
         });
 
@@ -135,8 +135,8 @@ public sealed class SettingsPage : PageBase
                 Build();
                 Focus();
                 Keyboard.Focus(this);
-            }, primary: true);
-            var none = Kit.Btn("None", () => { App.SetCombo(id, ""); Finish(null); }, primary: true);
+            }, ghost: true);
+            var none = Kit.Btn("None", () => { App.SetCombo(id, ""); Finish(null); }, ghost: true);
 
             var row = Kit.Bar(words, null, keyLabel, change, none);
             row.Margin = new Thickness(0, keys.Children.Count == 0 ? 0 : 12, 0, 0);
@@ -161,14 +161,14 @@ public sealed class SettingsPage : PageBase
 
         Titled("Start-up", new UIElement[]
         {
-            Settings_CheckRow("Start Jot when I sign in to Windows (in the notification area)", Autostart.On(),
+            CheckRow("Start Jot when I sign in to Windows (in the notification area)", Autostart.On(),
                 on => { try { Autostart.Set(on); } catch (Exception ex) { Log.Write("Autostart: " + ex.Message); } }),
             Kit.T("Jot " + Licensing.Version + ". Notes are kept in " + Paths.DataDir, 12, Kit.Faint, italic: true),
             Kit.Link("Open the data folder", () => Kit.Open(Paths.DataDir), 12.5),
         });
     }
 
-    internal static CheckBox Settings_CheckRow(string text, bool on, Action<bool> set)
+    internal static CheckBox CheckRow(string text, bool on, Action<bool> set)
     {
         var cb = Kit.Check(text);
         cb.IsChecked = on;

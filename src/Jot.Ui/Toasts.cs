@@ -100,14 +100,14 @@ public sealed class Toasts : Window
         System.Windows.Controls.Border? card = null;
         void Close() { if (card != null) Remove(card); _reminders.Remove(n.Id); }
         var open = Kit.Btn("Open", () => { Close(); App.Reminder(n.Id, "done"); App.OpenMain(n.Id); });
-        var snooze = Kit.Btn("Snooze", () => { }, primary: true);
+        var snooze = Kit.Btn("Snooze", () => { }, ghost: true);
         snooze.Click += (_, _) => Bits.Menu(snooze, new[]
         {
             ("10 minutes", (System.Action)(() => { Close(); App.Reminder(n.Id, "10m"); })),
             ("1 hour",     () => { Close(); App.Reminder(n.Id, "1h"); }),
             ("Tomorrow",   () => { Close(); App.Reminder(n.Id, "tomorrow"); }),
         }, System.Windows.Controls.Primitives.PlacementMode.Top);
-        var done = Kit.Btn("Done", () => { Close(); App.Reminder(n.Id, "done"); }, primary: true);
+        var done = Kit.Btn("Done", () => { Close(); App.Reminder(n.Id, "done"); }, ghost: true);
         foreach (var b in new[] { open, snooze, done }) { b.Margin = new(0, 0, 8, 0); b.FontSize = 12.5; }
         var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(0, 6, 0, 0) };
         row.Children.Add(open); row.Children.Add(snooze); row.Children.Add(done);

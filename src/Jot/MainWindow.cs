@@ -61,10 +61,10 @@ public sealed class MainWindow : Window
         foreach (var (key, glyph, label) in Views)
             _views.Children.Add(Nav(key, glyph, label, () => ShowView(key)));
 
-        void Page(string db, string glyph, PageBase page)
+        void Page(string key, string glyph, PageBase page)
         {
-            _pages[db] = page;
-            Nav(db, glyph, page.Title, () => ShowPage(db));
+            _pages[key] = page;
+            Nav(key, glyph, page.Title, () => ShowPage(key));
         }
         Page("Settings", "\uE713", new SettingsPage());
         Page("Backup", "\uE8F1", new BackupPage());
