@@ -130,7 +130,7 @@ public sealed class BackupPage : PageBase
         _table.SetRows(_items.Select(i =>
         {
             var info = Db.Inspect(i.File);
-            return new[] { i.When.ToString("ddd d MMM yyyy, HH:mm"), info is { } v ? v.Item1.ToString("N0") : "unreadable", Fmt.Size(i.Size), "Restore…" };
+            return new[] { i.When.ToString("ddd d MMM yyyy, HH:mm"), info is { } v ? v.Notes.ToString("N0") : "unreadable", Fmt.Size(i.Size), "Restore…" };
         }).ToList(), (_, c) => c == 3 ? Kit.Accent : c == 0 ? Kit.Fg : Kit.Dim,
         "No backups in this folder yet.", row => Restore(row), false);
     }

@@ -228,7 +228,7 @@ public sealed class CaptureWindow : Window
 
     private void Place()
     {
-        var bounds = Native.ScreenInUse().Item1;
+        var bounds = Native.ScreenInUse().Bounds;
         double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
         if (dpi <= 0) dpi = 1;
         var w = Width * dpi;

@@ -454,7 +454,7 @@ public sealed class NotePane : Grid
 			Printing.Print(note.Locked ? "" : note.Title, Editor.Body, id =>
 			{
 				var r = App.Data.GetImage(id, key);
-				return r?.Item1;
+				return r?.bytes;
 			});
 		}
 		catch (Exception e) { Dialog.Tell(Owner, "Printing did not work", e.Message); }

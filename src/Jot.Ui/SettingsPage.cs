@@ -37,10 +37,10 @@ public sealed class SettingsPage : PageBase
             if (combo is null) return; // a lone modifier: keep waiting for the rest
 
             // Jot itself: one action cannot have two jobs.
-            var other = Hotkeys.Actions.FirstOrDefault(b => b.Item1 != action && Hotkeys.Same(App.Combo(b.Item1), combo));
-            if (other.Item1 is not null)
+            var other = Hotkeys.Actions.FirstOrDefault(b => b.Action != action && Hotkeys.Same(App.Combo(b.Action), combo));
+            if (other.Action is not null)
             {
-                Finish(combo + " is already used for “" + other.Item2 + "”. Nothing was changed.");
+                Finish(combo + " is already used for “" + other.Name + "”. Nothing was changed.");
                 return;
             }
             if (!Hotkeys.Free(combo))

@@ -257,7 +257,7 @@ public sealed class DbTests : IDisposable
         Assert.Equal(Backup.Keep, list.Count);
         Assert.Equal(file, list[0].File);
         Assert.False(File.Exists(Path.Combine(dir, "jot-backup-20200101-000000.db")));
-        Assert.Equal(1, Db.Inspect(file)!.Value.Item1);
+        Assert.Equal(1, Db.Inspect(file)!.Value.Notes);
 
         long later = _db.Create("after the backup");
         var told = new List<long>();
