@@ -62,8 +62,7 @@ public static class Exchange
     public static string FileName(string title)
     {
         var sb = new StringBuilder();
-        var t = title.Trim();
-        foreach (var c in t) sb.Append(Array.IndexOf(Bad, c) >= 0 || c < ' ' ? ' ' : c);
+        foreach (var c in title.Trim()) sb.Append(Array.IndexOf(Bad, c) >= 0 || c < ' ' ? ' ' : c);
         var s = Regex.Replace(sb.ToString(), @"\s+", " ").Trim().TrimEnd('.');
         if (s.Length > 80) s = s[..80].Trim(); // a whole paragraph as a filename is not helpful
         return s.Length == 0 ? "Untitled" : s;
@@ -286,9 +285,8 @@ public static class Exchange
         {
             string whole = m.Groups[2].Value;
             if (whole.Contains(':') && (whole.Length <= 2 || whole[1] != ':')) return m.Value;
-            string path = whole;
             string full;
-            try { full = Path.GetFullPath(Path.Combine(dir, Uri.UnescapeDataString(path).Replace('/', Path.DirectorySeparatorChar))); }
+            try { full = Path.GetFullPath(Path.Combine(dir, Uri.UnescapeDataString(whole).Replace('/', Path.DirectorySeparatorChar))); }
             catch (Exception) { return m.Value; }
             if (!File.Exists(full) || !ImageExts.Contains(Path.GetExtension(full), StringComparer.OrdinalIgnoreCase)
                 || new FileInfo(full).Length > 40_000_000) return m.Value;

@@ -149,11 +149,9 @@ public sealed class Table : Grid
             }
             for (int c = 0; c < _cols.Length && c < rows[r].Length; c++)
             {
-                var s = rows[r][c];
-                double size = 12.5;
                 Brush? br = color?.Invoke(r, c);
                 br ??= c == 0 ? Kit.Fg : Kit.Dim;
-                var tb = Kit.T(s, size, br, wrap: wrap);
+                var tb = Kit.T(rows[r][c], 12.5, br, wrap: wrap);
                 tb.IsHitTestVisible = click == null;
                 Add(tb, r + 1, c, 7, 0);
             }

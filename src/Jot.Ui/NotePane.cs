@@ -367,14 +367,14 @@ public sealed class NotePane : Grid
 		{
 			Bits.Menu(_lock, new (string, Action?)[]
 			{
-				new ("Lock again now", (Action?)Leave),
-				new ("Change the name shown in the list" + "…", (Action?)(() =>
+				new ("Lock again now", Leave),
+				new ("Change the name shown in the list" + "…", () =>
 				{
 					var t = Dialog.Prompt(Owner, "Name shown in the list", "This name is not encrypted", initial: n.Title);
 					if (t != null) App.Data.RenameLocked(n.Id, t);
-				})),
+				}),
 				new ("-", null),
-				new ("!Remove the lock" + "…", (Action?)(() =>
+				new ("!Remove the lock" + "…", () =>
 				{
 					var key = Binding.Key;
 					if (key == null) return;
@@ -385,7 +385,7 @@ public sealed class NotePane : Grid
 					_note = null;
 					App.Data.RemoveLock(id, key);
 					Show(id);
-				})),
+				}),
 			}, PlacementMode.Bottom);
 		}
 	}
@@ -410,14 +410,14 @@ public sealed class NotePane : Grid
 		// print and export like any other note. Otherwise the text is not there
 		// to work with.
 		var usable = !n.Locked || Binding.Unlocked;
-		if (usable) items.Add(("Version history" + "…", (Action?)History));
+		if (usable) items.Add(("Version history" + "…", History));
 		var keys = new Dictionary<long, byte[]>();
 		if (Binding.Key is { } sessionKey) keys[n.Id] = sessionKey;
-		items.Add(("Export", (Action?)null));
-		items.Add(("Markdown file", (Action)(() => Export("md", keys))));
-		items.Add(("Plain text file", (Action)(() => Export("txt", keys))));
-		items.Add(("PDF", (Action)(() => Export("pdf", keys))));
-		if (usable) items.Add(("Print" + "…", (Action?)Print));
+		items.Add(("Export", null));
+		items.Add(("Markdown file", () => Export("md", keys)));
+		items.Add(("Plain text file", () => Export("txt", keys)));
+		items.Add(("PDF", () => Export("pdf", keys)));
+		if (usable) items.Add(("Print" + "…", Print));
 		if (!n.Scratchpad)
 		{
 			items.Add(("-", null));
@@ -451,11 +451,7 @@ public sealed class NotePane : Grid
 		var key = Binding.Key;
 		try
 		{
-			Printing.Print(note.Locked ? "" : note.Title, Editor.Body, id =>
-			{
-				var r = App.Data.GetImage(id, key);
-				return r?.bytes;
-			});
+			Printing.Print(note.Locked ? "" : note.Title, Editor.Body, id => App.Data.GetImage(id, key)?.bytes);
 		}
 		catch (Exception e) { Dialog.Tell(Owner, "Printing did not work", e.Message); }
 	}

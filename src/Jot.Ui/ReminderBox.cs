@@ -69,7 +69,7 @@ public sealed class ReminderBox : StackPanel
         bar.Children.Add(go);
         Children.Add(bar);
 
-        Loaded += (_, _) => Dispatcher.BeginInvoke((System.Action)(() => { input.Focus(); Keyboard.Focus(input); }));
+        Loaded += (_, _) => Dispatcher.BeginInvoke(() => { input.Focus(); Keyboard.Focus(input); });
     }
 
     void Quick(string label, DateTime when)
@@ -148,8 +148,7 @@ public static class Exporter
         var folderDialog = new Microsoft.Win32.OpenFolderDialog { Title = "Choose a folder for the exported notes" };
         if (folderDialog.ShowDialog(owner) != true) return null;
 
-        var n = Write(ids, format, folderDialog.FolderName, keys).ToString();
-        return "Exported " + n + " to " + folderDialog.FolderName;
+        return "Exported " + Write(ids, format, folderDialog.FolderName, keys) + " to " + folderDialog.FolderName;
     }
 
     public static Exchange.Result Write(IReadOnlyList<long> ids, string format, string folder, IReadOnlyDictionary<long, byte[]> keys)

@@ -240,7 +240,7 @@ public sealed class MainWindow : Window
         int[] n = [all, favourites, reminders, archive, bin];
         for (int i = 0; i < Views.Length; i++)
             _nav[Views[i].Key].Content = n[i] > 0
-                ? $"{Views[i].Label}   {n[i]:N0}" : (object)Views[i].Label;
+                ? $"{Views[i].Label}   {n[i]:N0}" : Views[i].Label;
 
         foreach (var k in _nav.Keys.Where(k => k.StartsWith("book:") || k.StartsWith("tag:")).ToList())
             _nav.Remove(k);
