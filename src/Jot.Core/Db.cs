@@ -216,7 +216,7 @@ public sealed class Db : IDisposable
     // ------------------------------------------------------------------ notes
 
     /// <summary>Makes a note and returns its id; dates of 0 mean now.</summary>
-    public long Create(string body = "", int kind = 0, long notebook = 0, string srcApp = "", string srcTitle = "",
+    public long Create(string body = "", int kind = NoteKind.Note, long notebook = 0, string srcApp = "", string srcTitle = "",
                        string srcUrl = "", long created = 0, long edited = 0) =>
         Write(() => Insert(body, kind, notebook, srcApp, srcTitle, srcUrl, created, edited));
 

@@ -253,7 +253,7 @@ public static class Exchange
         if (scratchpad != null && (scratchpad.Body.Trim() is "" or "Scratchpad"))
             id = db.ScratchpadId();
         else
-            id = db.Create("", 0, db.NotebookId(notebook),
+            id = db.Create("", NoteKind.Note, db.NotebookId(notebook),
                            meta.GetValueOrDefault("source_app", ""),
                            meta.GetValueOrDefault("source_title", ""),
                            meta.GetValueOrDefault("source_url", ""),

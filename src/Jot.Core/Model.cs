@@ -25,7 +25,7 @@ public sealed class Note
     public string SrcUrl = "";
     public string Rule = "";
 
-    public bool Scratchpad => Kind == 1;
+    public bool Scratchpad => Kind == NoteKind.Scratchpad;
     public long DueAt => Remind == 0 ? 0 : Math.Max(Remind, Snooze);
 }
 

@@ -23,7 +23,7 @@ public static partial class Reminders
     private static partial Regex Filler();
 
     // A day name or a period after "every" (or its one-word forms) means the reminder repeats.
-    [GeneratedRegex(@"\bevery\s+(sun|mon|tue|tues|wed|weds|thu|thur|thurs|fri|sat)(?:day|sday|nesday|rsday|urday)?\b")]
+    [GeneratedRegex(@"\bevery\s+" + DayNames + @"\b")]
     private static partial Regex EveryDayName();
     [GeneratedRegex(@"\b(every\s*day|daily|each\s+day|everyday)\b")]
     private static partial Regex Daily();
@@ -43,14 +43,14 @@ public static partial class Reminders
     [GeneratedRegex(@"\b(\d{1,2})[/\-](\d{1,2})(?:[/\-](\d{2,4}))?\b")]
     private static partial Regex SlashDate();
     // The day leads here, so the month is a word; distinct from "14/08/2025", whose month is a number.
-    [GeneratedRegex(@"\b(\d{1,2})(?:st|nd|rd|th)?\s+(jan|feb|mar|apr|may|jun|jul|aug|sep|sept|oct|nov|dec)[a-z]*(?:\s+(\d{4}))?\b")]
+    [GeneratedRegex(@"\b(\d{1,2})(?:st|nd|rd|th)?\s+" + MonthNames + @"(?:\s+(\d{4}))?\b")]
     private static partial Regex DayMonth();
-    [GeneratedRegex(@"\b(jan|feb|mar|apr|may|jun|jul|aug|sep|sept|oct|nov|dec)[a-z]*\s+(\d{1,2})(?:st|nd|rd|th)?(?:\s+(\d{4}))?\b")]
+    [GeneratedRegex(@"\b" + MonthNames + @"\s+(\d{1,2})(?:st|nd|rd|th)?(?:\s+(\d{4}))?\b")]
     private static partial Regex MonthDay();
     [GeneratedRegex(@"\b(\d{1,2})(?:st|nd|rd|th)\b")]
     private static partial Regex Ordinal();
 
-    [GeneratedRegex(@"\b(next\s+)?(sun|mon|tue|tues|wed|weds|thu|thur|thurs|fri|sat)(?:day|sday|nesday|rsday|urday)?\b")]
+    [GeneratedRegex(@"\b(next\s+)?" + DayNames + @"\b")]
     private static partial Regex DayName();
 
     [GeneratedRegex(@"\b(\d{1,2})[:.](\d{2})\s*(am|pm|a\.m\.|p\.m\.)?(?![\d/]|\.\d)")]

@@ -52,8 +52,8 @@ public sealed class BackupPage : PageBase
         {
             new[] { "Everything is stored on this PC only, in one database file. There is no cloud, no account, no sync and no telemetry. The only times Jot goes online are the licence check and the update check." },
             new[] { "A locked note is encrypted with a key made from its password (" + Vault.Describe + "). Its text is kept out of the search index, and its saved versions and pictures are encrypted too. Opening the data folder and reading the database shows a locked note as unreadable." },
-            new[] { "A forgotten password cannot be recovered. Jot does not store it and there is no back door: without the password the note cannot be read by you, by Jot or by anyone else." },
-            new[] { "Notes that are not locked are ordinary data: any program running under your Windows account can read them. A locked note is readable only while you have it open." },
+            new[] { LockWords.Forgotten },
+            new[] { LockWords.Unlocked },
             new[] { "Notes are ordinary Markdown text, and Export writes them out as ordinary files, so they are never trapped in Jot." },
         }, (_, _) => Kit.Fg, "Nothing to show yet.");
 

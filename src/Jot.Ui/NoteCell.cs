@@ -83,7 +83,7 @@ public sealed class NoteCell : Border
         void Text(string s, Brush fg) => _meta.Inlines.Add(new Run(s) { Foreground = fg });
 
         _meta.Inlines.Clear();
-        if (row.Kind == 1) Text("Scratchpad  " + "·  ", Kit.Accent);
+        if (row.Kind == NoteKind.Scratchpad) Text("Scratchpad  " + "·  ", Kit.Accent);
         if (row.Pinned) Icon("\uE718", Kit.Accent);
         if (row.Favourite) Icon("\uE735", Kit.Watch);
         if (row.Locked) Icon("\uE72E", Kit.Accent);

@@ -161,7 +161,7 @@ public sealed class NoteEditor : TextEditor
         {
             Document.Text = body;
             Document.UndoStack.ClearAll();   // a note is not undone back into the one before it
-            _hasPictures = body.Contains("jot-image:");
+            _hasPictures = body.Contains(Markdown.ImageScheme);
         }
         finally { _loading = false; }
 
@@ -666,7 +666,7 @@ public sealed class NoteEditor : TextEditor
         // deep inside a line would leave its own text readable beside the image.
         var line = Document.GetLineByOffset(SelectionStart);
         bool atStart = Document.GetText(line).Trim().Length == 0;
-        string insert = (atStart ? "" : "\n") + $"![](jot-image:{name})" + "\n";
+        string insert = (atStart ? "" : "\n") + $"![]({Markdown.ImageScheme}{name})" + "\n";
         _hasPictures = true;
         Document.Replace(SelectionStart, SelectionLength, insert);
         TextArea.Caret.BringCaretToView();

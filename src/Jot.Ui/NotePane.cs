@@ -112,7 +112,7 @@ public sealed class NotePane : Grid
 		var mark = Bits.Glyph("\uE72E", 34, Kit.Accent);
 		_lockTitle.HorizontalAlignment = HorizontalAlignment.Center;
 		_lockNote.TextAlignment = TextAlignment.Center;
-		var warning = Kit.T("A forgotten password cannot be recovered. Jot does not store it and there is no back door: without the password the note cannot be read by you, by Jot or by anyone else.",
+		var warning = Kit.T(LockWords.Forgotten,
 			12, Kit.Faint, italic: true);
 		warning.TextAlignment = TextAlignment.Center;
 		_lockCard = Kit.Card(Kit.Stack(14, mark, _lockTitle, secret, unlock, _lockNote, warning), 28);
@@ -171,7 +171,7 @@ public sealed class NotePane : Grid
 	{
 		_note = null;
 		_newNotebook = notebook;
-		Binding.OpenNew(() => App.Data.Create("", 0, _newNotebook));
+		Binding.OpenNew(() => App.Data.Create("", NoteKind.Note, _newNotebook));
 		Editor.Visibility = Visibility.Visible;
 		_lockCard.Visibility = Visibility.Collapsed;
 		_hint.Text = "Start typing. The first line is the title.";
