@@ -58,7 +58,7 @@ public sealed class BackupPage : PageBase
         }, (_, _) => Kit.Fg, "Nothing to show yet.");
 
         var buttons = Kit.Row(Exp("Export all as Markdown", "md"), Exp("Plain text", "txt"), Exp("PDF", "pdf"));
-        System.Windows.Controls.Button Exp(string label, string format) =>
+        Button Exp(string label, string format) =>
             Kit.Btn(label, () =>
             {
                 try

@@ -49,9 +49,9 @@ public static class Bits
     /// A password box that sits in a bordered box like the text fields do.
     /// The border takes the accent colour while the box has keyboard focus.
     /// </summary>
-    public static (Border box, System.Windows.Controls.PasswordBox pw) Secret(double width = 300)
+    public static (Border box, PasswordBox pw) Secret(double width = 300)
     {
-        var pw = new System.Windows.Controls.PasswordBox
+        var pw = new PasswordBox
         {
             BorderThickness = new Thickness(0), Background = Brushes.Transparent, Foreground = Kit.Fg,
             CaretBrush = Kit.Fg, FontSize = 14, Padding = new Thickness(0),

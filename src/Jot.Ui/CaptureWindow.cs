@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Jot.Core;
-using Native = Jot.Core.Native;
 
 namespace Jot.Ui;
 

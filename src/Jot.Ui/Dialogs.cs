@@ -78,7 +78,7 @@ public class Dialog : Window
         Body.Children.Add(el);
     }
 
-    protected System.Windows.Controls.Button AddButton(string text, Action click, bool ghost = false)
+    protected Button AddButton(string text, Action click, bool ghost = false)
     {
         var b = Kit.Btn(text, click, ghost); b.Margin = new Thickness(10, 0, 0, 0);
         Buttons.Children.Add(b); return b;

@@ -28,11 +28,11 @@ public sealed class Hotkeys : IDisposable
 
     /// <summary>Distinct ids so each Win32 registration can be undone on its own when the person
     /// takes or clears that one shortcut.</summary>
-    readonly System.Collections.Generic.Dictionary<int, string> _held = new();
+    readonly Dictionary<int, string> _held = new();
 
     /// <summary>Which ones could not be taken, and why, so the Shortcuts page can say so instead
     /// of letting Jot start pretending the shortcut is live.</summary>
-    public System.Collections.Generic.Dictionary<string, string> Problems { get; } = new();
+    public Dictionary<string, string> Problems { get; } = new();
 
     /// <summary>Is this currently registered with Windows, as opposed to free or taken by another
     /// program?</summary>
@@ -82,7 +82,7 @@ public sealed class Hotkeys : IDisposable
         if (key is Key.None or Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
             or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin or Key.System) return null;
         if (mods == ModifierKeys.None || mods == ModifierKeys.Shift) return null; // not a shortcut on its own
-        var keyed = new System.Collections.Generic.List<string>();
+        var keyed = new List<string>();
         if (mods.HasFlag(ModifierKeys.Control)) keyed.Add("Ctrl");
         if (mods.HasFlag(ModifierKeys.Alt)) keyed.Add("Alt");
         if (mods.HasFlag(ModifierKeys.Shift)) keyed.Add("Shift");
@@ -115,10 +115,10 @@ public sealed class Hotkeys : IDisposable
     /// <summary>Registers the given shortcuts, skipping each that another program has taken - with
     /// no throw, because the window has to open. What could not be taken is recorded rather than
     /// pretended away, so the Shortcuts page can say so.</summary>
-    public void Take(System.Collections.Generic.IReadOnlyDictionary<string, string> combos)
+    public void Take(IReadOnlyDictionary<string, string> combos)
     {
         Release();
-        var seen = new System.Collections.Generic.Dictionary<(uint, uint), string>(); // the shortcut already held, by its meaning
+        var seen = new Dictionary<(uint, uint), string>(); // the shortcut already held, by its meaning
         foreach (var (action, name, _) in Actions)
         {
             if (!combos.TryGetValue(action, out var combo) || combo.Trim().Length == 0) continue;

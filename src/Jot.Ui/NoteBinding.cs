@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Jot.Core;
-using Jot.Ui;
 
 namespace Jot.Ui;
 

@@ -83,7 +83,7 @@ public sealed class NoteCell : Border
         void Text(string s, Brush fg) => _meta.Inlines.Add(new Run(s) { Foreground = fg });
 
         _meta.Inlines.Clear();
-        if (row.Kind == NoteKind.Scratchpad) Text("Scratchpad  " + "·  ", Kit.Accent);
+        if (row.Kind == NoteKind.Scratchpad) Text("Scratchpad  ·  ", Kit.Accent);
         if (row.Pinned) Icon("\uE718", Kit.Accent);
         if (row.Favourite) Icon("\uE735", Kit.Watch);
         if (row.Locked) Icon("\uE72E", Kit.Accent);
@@ -92,6 +92,6 @@ public sealed class NoteCell : Border
         Text(row.Deleted > 0 ? "Binned " + Fmt.Short(row.Deleted) : Fmt.Short(row.Edited), Kit.Faint);
         if (row.Tasks > 0) Text($"  ·  {row.Done} of {row.Tasks} done", row.Done == row.Tasks ? Kit.Good : Kit.Dim);
         if (row.Remind > 0) { var due = Math.Max(row.Remind, row.Snooze); Text("  ·  ", Kit.Faint); Icon("\uEA8F", due <= Clock.Now ? Kit.Urgent : Kit.Accent); Text(Fmt.Due(due), due <= Clock.Now ? Kit.Urgent : Kit.Dim); }
-        if (row.Archived) Text("  " + "·  Archived", Kit.Faint);
+        if (row.Archived) Text("  ·  Archived", Kit.Faint);
     }
 }

@@ -49,7 +49,7 @@ public sealed class NotePane : Grid
 	{
 		Binding = new NoteBinding(Editor);
 		Binding.Created += id => { _note = App.Data.Get(id); Refresh(); Created?.Invoke(id); };
-		Binding.Saved += () => { if (_note != null && !_info.Text.StartsWith("Saved")) _info.Text = "Saved  " + "·" + "  " + _info.Text; };
+		Binding.Saved += () => { if (_note != null && !_info.Text.StartsWith("Saved")) _info.Text = "Saved  ·  " + _info.Text; };
 
 		RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 		RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -162,7 +162,7 @@ public sealed class NotePane : Grid
 		Editor.IsReadOnly = true;
 		Editor.Visibility = Visibility.Hidden;
 		_lockCard.Visibility = Visibility.Collapsed;
-		_hint.Text = "Choose a note on the left, or press " + "Ctrl+N" + " to start a new one.";
+		_hint.Text = "Choose a note on the left, or press Ctrl+N to start a new one.";
 		_hint.Visibility = Visibility.Visible;
 		Refresh();
 	}
@@ -233,7 +233,7 @@ public sealed class NotePane : Grid
 		if (pw.Length == 0) return;
 		_unlocking = true;
 		_lockNote.Foreground = Kit.Dim;
-		_lockNote.Text = "Checking" + "…";
+		_lockNote.Text = "Checking…";
 		var key = await Task.Run(() => App.Data.Unlock(n.Id, pw));
 		_unlocking = false;
 		_password.Clear();
@@ -274,7 +274,7 @@ public sealed class NotePane : Grid
 		_fav.On = n?.Favourite ?? false;
 		_fav.Set(n is { Favourite: true } ? "\uE735" : "\uE734", n is { Favourite: true } ? "Remove from favourites" : "Favourite");
 		_bell.On = n is { Remind: > 0 };
-		_bellText.Text = n is { Remind: > 0 } ? Jot.Core.Reminders.Describe(n.DueAt, n.Rule) : "";
+		_bellText.Text = n is { Remind: > 0 } ? Reminders.Describe(n.DueAt, n.Rule) : "";
 		_bellText.Visibility = _bellText.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 		_stick.On = n?.Sticky ?? false;
 		_stick.Set("\uE8A7", n is { Sticky: true } ? "Take off the desktop (the note stays)" : "Stick to the desktop");
@@ -302,7 +302,7 @@ public sealed class NotePane : Grid
 			if (n.Archived) info.Add("Archived");
 			if (n.Locked && Binding.Unlocked) info.Add("Unlocked while open");
 		}
-		_info.Text = string.Join("  " + "·" + "  ", info);
+		_info.Text = string.Join("  ·  ", info);
 	}
 
 	private void AskReminder()
@@ -320,7 +320,7 @@ public sealed class NotePane : Grid
 		var items = new List<(string, Action?)> { ("No notebook", () => Move(0)) };
 		foreach (var b in App.Data.Notebooks()) { var id = b.Id; items.Add((b.Name, () => Move(id))); }
 		items.Add(("-", null));
-		items.Add(("New notebook" + "…", () =>
+		items.Add(("New notebook…", () =>
 		{
 			var name = Dialog.Prompt(Owner, "New notebook", "Name");
 			if (name != null) Move(App.Data.NotebookId(name));
@@ -368,13 +368,13 @@ public sealed class NotePane : Grid
 			Bits.Menu(_lock, new (string, Action?)[]
 			{
 				new ("Lock again now", Leave),
-				new ("Change the name shown in the list" + "…", () =>
+				new ("Change the name shown in the list…", () =>
 				{
 					var t = Dialog.Prompt(Owner, "Name shown in the list", "This name is not encrypted", initial: n.Title);
 					if (t != null) App.Data.RenameLocked(n.Id, t);
 				}),
 				new ("-", null),
-				new ("!Remove the lock" + "…", () =>
+				new ("!Remove the lock…", () =>
 				{
 					var key = Binding.Key;
 					if (key == null) return;
@@ -397,7 +397,7 @@ public sealed class NotePane : Grid
 		if (n.Deleted > 0)
 		{
 			items.Add(("Restore", () => { App.Data.Restore(n.Id); Show(n.Id); }));
-			items.Add(("!Delete for good" + "…", () =>
+			items.Add(("!Delete for good…", () =>
 			{
 				if (Dialog.Confirm(Owner, "Delete for good?", "This note, its versions and its pictures will be removed now and cannot be brought back.", "Delete for good", danger: false))
 				{ ShowNone(); App.Data.Purge([n.Id]); }
@@ -410,14 +410,14 @@ public sealed class NotePane : Grid
 		// print and export like any other note. Otherwise the text is not there
 		// to work with.
 		var usable = !n.Locked || Binding.Unlocked;
-		if (usable) items.Add(("Version history" + "…", History));
+		if (usable) items.Add(("Version history…", History));
 		var keys = new Dictionary<long, byte[]>();
 		if (Binding.Key is { } sessionKey) keys[n.Id] = sessionKey;
 		items.Add(("Export", null));
 		items.Add(("Markdown file", () => Export("md", keys)));
 		items.Add(("Plain text file", () => Export("txt", keys)));
 		items.Add(("PDF", () => Export("pdf", keys)));
-		if (usable) items.Add(("Print" + "…", Print));
+		if (usable) items.Add(("Print…", Print));
 		if (!n.Scratchpad)
 		{
 			items.Add(("-", null));

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Jot.Core;
-using Base = Jot.Ui.Bits;
 
 namespace Jot.Ui;
 
@@ -369,7 +368,7 @@ public sealed class NotesView : DockPanel
                 items.Add(("!Move to the bin", BinSelected));
             }
         }
-        Base.Menu(_list, items);
+        Bits.Menu(_list, items);
     }
 
     void Export(List<long> ids, string format)

@@ -62,7 +62,7 @@ public sealed class ReminderBox : StackPanel
         Children.Add(repeatLabel);
         Children.Add(repeats);
 
-        var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+        var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         bar.Margin = new Thickness(0, 14, 0, 0);
         if (note.Remind > 0) bar.Children.Add(Kit.Btn("Remove reminder", () => { set(0, ""); close(); }, true));
         var go = Kit.Btn("Set", Use); go.Margin = new Thickness(8, 0, 0, 0);
@@ -115,7 +115,7 @@ public static class Exporter
     /// Exports the notes, unlocking locked ones first and asking where to save them.
     /// Returns what happened, or null if the user changed their mind.
     /// </summary>
-    public static string? Run(System.Windows.Window owner, IReadOnlyList<long> ids, string format, IReadOnlyDictionary<long, byte[]>? known = null)
+    public static string? Run(Window owner, IReadOnlyList<long> ids, string format, IReadOnlyDictionary<long, byte[]>? known = null)
     {
         if (ids.Count == 0) return "There is nothing to export.";
 

@@ -55,7 +55,7 @@ public sealed class StickyWindow : Window
         _ed.TextChanged += (_, _) => ShowTitle();
 
         _buttons = new() { Orientation = Orientation.Horizontal, Visibility = Visibility.Hidden };
-        Bits.IconButton B(string glyph, string tip, System.Action click)
+        Bits.IconButton B(string glyph, string tip, Action click)
         { var b = new Bits.IconButton(glyph, tip, 24, 11); b.Click += click; _buttons.Children.Add(b); return b; }
         B("\uE790", "Colour", PickColour);
         _top = B("\uE840", "Always on top", () => { _state.Top = !_state.Top; Apply(); SaveSoon(); });
@@ -161,7 +161,7 @@ public sealed class StickyWindow : Window
 
     private void PickColour()
     {
-        var items = new List<(string Name, System.Action Do)>();
+        var items = new List<(string Name, Action Do)>();
         for (int i = 0; i < Papers.Length; i++)
         {
             int at = i;

@@ -11,7 +11,7 @@ namespace Jot.Ui;
 public sealed class Toasts : Window
 {
     private readonly StackPanel _stack = new();
-    private readonly Dictionary<long, System.Windows.Controls.Border> _reminders = new();
+    private readonly Dictionary<long, Border> _reminders = new();
     private readonly long _startedAt = Clock.Now;   // reminders due before this run are shown as missed
     public readonly List<(long Note, long Due, bool Late, long At)> History = new();
 
@@ -43,9 +43,9 @@ public sealed class Toasts : Window
         Left = area.Right - ActualWidth - 6; Top = area.Bottom - ActualHeight - 6;
     }
 
-    private System.Windows.Controls.Border Card(UIElement body)
+    private Border Card(UIElement body)
     {
-        var card = new System.Windows.Controls.Border
+        var card = new Border
         {
             Width = 360, Background = Kit.Panel, BorderBrush = Kit.Line, BorderThickness = new(1),
             CornerRadius = new(10), Padding = new(16, 13, 14, 13), Margin = new(14, 6, 10, 10),
@@ -57,17 +57,17 @@ public sealed class Toasts : Window
         return card;
     }
 
-    private void Remove(System.Windows.Controls.Border card)
+    private void Remove(Border card)
     {
         _stack.Children.Remove(card);
         if (_stack.Children.Count == 0) Hide();
     }
 
     /// <summary>A card that says something and goes away on its own.</summary>
-    public void Say(string title, string text, string? action = null, System.Action? act = null, int seconds = 5)
+    public void Say(string title, string text, string? action = null, Action? act = null, int seconds = 5)
     {
         var body = Kit.Stack(4, Kit.T(title, 13.5, null, true), Kit.T(text, 12.5, Kit.Dim, false, true));
-        System.Windows.Controls.Border? card = null;
+        Border? card = null;
         if (action != null && act != null)
         {
             var link = Kit.Link(action, () => { if (card != null) Remove(card); act(); }, 12.5);
@@ -97,13 +97,13 @@ public sealed class Toasts : Window
         string when = (late ? "Was due " : "Due ") + Fmt.Due(due)
                       + (Reminders.RuleName(n.Rule) is { Length: > 0 } r ? "  ·  repeats " + r : "");
         var sub = Kit.T(when, 12, Kit.Dim, false, true);
-        System.Windows.Controls.Border? card = null;
+        Border? card = null;
         void Close() { if (card != null) Remove(card); _reminders.Remove(n.Id); }
         var open = Kit.Btn("Open", () => { Close(); App.Reminder(n.Id, "done"); App.OpenMain(n.Id); });
         var snooze = Kit.Btn("Snooze", () => { }, ghost: true);
         snooze.Click += (_, _) => Bits.Menu(snooze, new[]
         {
-            ("10 minutes", (System.Action)(() => { Close(); App.Reminder(n.Id, "10m"); })),
+            ("10 minutes", (Action)(() => { Close(); App.Reminder(n.Id, "10m"); })),
             ("1 hour",     () => { Close(); App.Reminder(n.Id, "1h"); }),
             ("Tomorrow",   () => { Close(); App.Reminder(n.Id, "tomorrow"); }),
         }, System.Windows.Controls.Primitives.PlacementMode.Top);

@@ -211,7 +211,7 @@ public sealed class MainWindow : Window
             using var icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
             if (icon is not null)
                 Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(icon.Handle,
-                    System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
         }
         catch { /* the icon is furniture; a missing one does not stop the app */ }
     }
