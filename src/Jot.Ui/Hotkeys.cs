@@ -82,13 +82,13 @@ public sealed class Hotkeys : IDisposable
         if (key is Key.None or Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
             or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin or Key.System) return null;
         if (mods == ModifierKeys.None || mods == ModifierKeys.Shift) return null; // not a shortcut on its own
-        var keyed = new List<string>();
-        if (mods.HasFlag(ModifierKeys.Control)) keyed.Add("Ctrl");
-        if (mods.HasFlag(ModifierKeys.Alt)) keyed.Add("Alt");
-        if (mods.HasFlag(ModifierKeys.Shift)) keyed.Add("Shift");
-        if (mods.HasFlag(ModifierKeys.Windows)) keyed.Add("Win");
-        keyed.Add(key.ToString());
-        return string.Join("+", keyed);
+        var parts = new List<string>();
+        if (mods.HasFlag(ModifierKeys.Control)) parts.Add("Ctrl");
+        if (mods.HasFlag(ModifierKeys.Alt)) parts.Add("Alt");
+        if (mods.HasFlag(ModifierKeys.Shift)) parts.Add("Shift");
+        if (mods.HasFlag(ModifierKeys.Windows)) parts.Add("Win");
+        parts.Add(key.ToString());
+        return string.Join("+", parts);
     }
 
     /// <summary>Do two shortcut texts mean the same key, whatever the order the parts are in?</summary>

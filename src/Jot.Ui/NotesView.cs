@@ -260,8 +260,8 @@ public sealed class NotesView : DockPanel
         to.KeyDown += (_, e) => { if (e.Key == Key.Enter) ApplyDates(); };
         void ApplyDates()
         {
-            bool has = DateTime.TryParse(from.Text.Trim(), out var f), hasTo = DateTime.TryParse(to.Text.Trim(), out var t);
-            Q.From = has ? Fmt.Unix(f.Date) : 0;
+            bool hasFrom = DateTime.TryParse(from.Text.Trim(), out var f), hasTo = DateTime.TryParse(to.Text.Trim(), out var t);
+            Q.From = hasFrom ? Fmt.Unix(f.Date) : 0;
             Q.To = hasTo ? Fmt.Unix(t.Date.AddDays(1)) : 0;
             _range = "custom"; Reload();
         }
@@ -284,9 +284,9 @@ public sealed class NotesView : DockPanel
         kind.Margin = new Thickness(0, 8, 0, 8);
         panel.Children.Add(kind);
         var ranges = new WrapPanel();
-        foreach (var (by, key) in new[] { ("Any time", "any"), ("Today", "today"), ("Last 7 days", "week"), ("Last 30 days", "month") })
+        foreach (var (label, key) in new[] { ("Any time", "any"), ("Today", "today"), ("Last 7 days", "week"), ("Last 30 days", "month") })
         {
-            var b = Kit.Btn(by, () => SetRange(key));
+            var b = Kit.Btn(label, () => SetRange(key));
             b.FontSize = 12; b.Margin = new Thickness(0, 0, 6, 6); ranges.Children.Add(b);
         }
         panel.Children.Add(ranges);
