@@ -267,7 +267,7 @@ public sealed class NotePane : Grid
 		var n = _note;
 		var alive = n != null;
 		_tools.Opacity = alive ? 1 : 0.35;
-		_tools.IsHitTestVisible = n != null && n.Deleted == 0;
+		_tools.IsHitTestVisible = n != null ? n.Deleted == 0 : Binding.Id == 0 && Editor.Visibility == Visibility.Visible;
 		_more.Visibility = alive ? Visibility.Visible : Visibility.Hidden;
 		_pin.On = n?.Pinned ?? false;
 		_pin.Set(n is { Pinned: true } ? "\uE77A" : "\uE718", n is { Pinned: true } ? "Unpin" : "Pin to the top of the list");
