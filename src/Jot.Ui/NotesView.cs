@@ -189,13 +189,14 @@ public sealed class NotesView : DockPanel
         q.Skip = _rows.Count;
         Task.Run(() =>
         {
-            List<NoteRow> more;
+            List<NoteRow>? more;
             try { more = App.Data.List(q); }
-            catch (Exception) { more = new List<NoteRow>(); }
+            catch (Exception e) { Log.Write("List: " + e.Message); more = null; }
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 _loadingMore = false;
-                if (gen != _gen) return;
+                // A failed page is not the end: the next scroll asks again.
+                if (gen != _gen || more == null) return;
                 if (more.Count == 0) { _total = _rows.Count; ShowCount(); return; }
                 var all = new List<NoteRow>(_rows); all.AddRange(more);
                 var selected = SelectedIds().ToHashSet();
